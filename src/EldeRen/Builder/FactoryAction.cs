@@ -1,0 +1,11 @@
+namespace EldeRen.Builder
+{
+    /// <summary>
+    /// The underlying numbers follow declaration order, so reordering changes stored values.
+    /// </summary>
+    public enum FactoryAction
+    {
+        CompileOnly,
+        CompileAndExecute,
+    }
+}
