@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
-using EldeRen.Generator.Java.XMLCommands;
 using System.Collections.Generic;
 
 namespace EldeRen.Builder

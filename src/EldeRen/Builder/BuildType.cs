@@ -7,6 +7,7 @@ namespace EldeRen.Builder
 	{
 		Prototype,
 		ForceTreeInclusion,
-		Normal
+		Normal,
+		Build
 	}
 }

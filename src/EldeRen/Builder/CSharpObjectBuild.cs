@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
-using EldeRen.Utils;
 using System.Xml.XPath;
 using System.Security.Cryptography;
 using System.Globalization;

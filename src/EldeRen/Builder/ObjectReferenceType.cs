@@ -9,6 +9,7 @@ namespace EldeRen.Builder
 		Leaf,
 		Copy,
 		ExternalAssembly,
-		CopyIfExists
+		CopyIfExists,
+		OuterRef
 	}
 }
