@@ -77,9 +77,8 @@ namespace EldeRen.Builder
 				obd.Force = true;
 				this.addObjectToCompile(obd,mainInfo,isReorg);
 			}
-			// An empty additionalClasses still gives one empty-named leaf reference, because Split
-			// returns a single "" element.
-			foreach (string clas in additionalClasses.Split(new char[] { ';' }))
+			// Empty entries, and an empty additionalClasses, add no reference.
+			foreach (string clas in additionalClasses.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 			{
 				obd.addReference(new ObjectReference(clas, ObjectReferenceType.Leaf));
 			}

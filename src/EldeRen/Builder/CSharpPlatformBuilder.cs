@@ -124,9 +124,8 @@ namespace EldeRen.Builder
 				{
 					if (!String.IsNullOrEmpty(this.staticPath))
 					{
-						// Splitting an empty setting yields one empty name, which is still handed
-						// to the copy.
-						foreach (string file in webStaticFiles.Split(';'))
+						// Empty entries, and an empty setting, add no copy.
+						foreach (string file in webStaticFiles.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 						{
 							obd.addPostBuildReference(new ObjectReference(file, staticPath, ObjectReferenceType.Copy));
 						}

@@ -25,9 +25,9 @@ namespace EldeRen.Builder
 				// same target.
 				target = target.Substring(0, target.LastIndexOf('.'));
 			}
-			// A working directory ending in "\web" selects generator 12, which the platform
-			// builder treats as a web application; any other directory selects 11.
-			short generator	= (short)(Directory.GetCurrentDirectory().ToLower().EndsWith("\\web") ? 12 : 11);
+			// A working directory named "web" selects generator 12, which the platform builder
+			// treats as a web application; any other directory selects 11.
+			short generator	= (short)(Directory.GetCurrentDirectory().ToLower().EndsWith(Path.DirectorySeparatorChar + "web") ? 12 : 11);
 			short trace = 3;
 			string env_trace = Environment.GetEnvironmentVariable("trace");
 			// A non-numeric value throws here, before any build starts.

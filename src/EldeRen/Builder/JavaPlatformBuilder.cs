@@ -101,15 +101,14 @@ namespace EldeRen.Builder {
 			
 			string[] sources;
 
-			// An empty additionalClasses still yields one empty-string reference, since Split
-			// returns one element.
-			sources = additionalClasses.Split(new char[] {';'});
+			// Empty entries, and an empty additionalClasses, add no reference.
+			sources = additionalClasses.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
 			for (int i = 0; i < sources.Length; i++)
 				obd.addReference(new ObjectReference(sources[i], ObjectReferenceType.Leaf));
 
 			if (isWebApp || distributedExecution)
 			{
-				sources = webStaticFiles.Split(new char[] {';'});
+				sources = webStaticFiles.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
 				// Static files are copied only when the static directory is set; otherwise just a
 				// warning is printed.
 				if (staticPath.Length == 0)
@@ -165,12 +164,12 @@ namespace EldeRen.Builder {
 						// For distributed execution without a web app, the server config and the
 						// compiled additional classes go to the destination instead.
 						obd.addPostBuildReference(new ObjectReference(package + SERVER_CFG, destinationPath, ObjectReferenceType.Copy), forceCopy);
-						sources = additionalClasses.Split(new char[] {';'});
+						sources = additionalClasses.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
 						for (int i = 0; i < sources.Length; i++)
 							obd.addPostBuildReference(new ObjectReference(package + sources[i] + ".class", destinationPath, ObjectReferenceType.Copy));
 					}
 					//copiar los jars/properties/classes que vos quieras cambiando la config.- additionalFiles
-					sources = additionalFiles.Split(new char[] {';'});
+					sources = additionalFiles.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
 					for (int i = 0; i < sources.Length; i++)
 						obd.addPostBuildReference(new ObjectReference(sources[i], destinationPath, ObjectReferenceType.Copy));
 				}
