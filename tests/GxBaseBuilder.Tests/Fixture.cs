@@ -28,10 +28,41 @@ namespace GxBaseBuilder.Tests
 			return dir;
 		}
 
-		/// <summary>Starts program (JavaBuilder.exe, AndroidBuilder.exe...) under mono in dir.</summary>
+		/// <summary>
+		/// Calls the library as its callers do: in dir, with csc=mcs, the console captured; puts the
+		/// current folder, the console and csc back afterwards.
+		/// </summary>
+		public static T Call<T>(string dir, Func<T> call, out string output)
+		{
+			string cwd = Directory.GetCurrentDirectory();
+			TextWriter console = Console.Out;
+			StringWriter writer = new StringWriter();
+			Directory.SetCurrentDirectory(dir);
+			Environment.SetEnvironmentVariable("csc", "mcs");
+			Console.SetOut(writer);
+			try
+			{
+				return call();
+			}
+			finally
+			{
+				Console.SetOut(console);
+				Directory.SetCurrentDirectory(cwd);
+				Environment.SetEnvironmentVariable("csc", null);
+				output = writer.ToString();
+			}
+		}
+
+		/// <summary>Starts program (JavaBuilder.exe, AndroidBuilder.exe) of the test's folder under mono in dir.</summary>
 		public static int Run(string program, string dir, out string output, params string[] args)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + string.Join(" ", args))
+			return Exec("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + string.Join(" ", args), dir, out output);
+		}
+
+		/// <summary>Starts file with args in dir, with MONO_IOMAP=all, and returns its exit code.</summary>
+		public static int Exec(string file, string args, string dir, out string output)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo(file, args)
 			{
 				WorkingDirectory = dir,
 				UseShellExecute = false,

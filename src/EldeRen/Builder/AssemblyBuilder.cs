@@ -150,6 +150,10 @@ namespace EldeRen.Builder
 						{
 							assemblyBuildType = BuildType.ForceTreeInclusion;
 						}
+						else if (part[1].Trim().ToLower() == "build")
+						{
+							assemblyBuildType = BuildType.Build;
+						}
 						break;
 					case "APPNAMESPACE":
 						appNameSpace = part[1];
