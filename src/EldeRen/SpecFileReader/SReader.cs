@@ -108,14 +108,18 @@ namespace EldeRen.SpecFileReader
 			i++;
 
 			// A list may span lines: when a line runs out before "]", parsing moves to the next
-			// line. Each new line is read from the index left in i.
+			// line and reads it from its first token. After a nested item, reading goes on in the
+			// line where that item ended.
 			while (n < nltk.Count)
 			{
 				items = (StringCollection)nltk[n];
 				while (i < items.Count && items[i][0] != ']')
 				{
 					if (items[i][0] != ',')
+					{
 						lst.Add(parseItem(nltk, ref n, ref i));
+						items = (StringCollection)nltk[n];
+					}
 					i++;
 				}
 
@@ -123,6 +127,7 @@ namespace EldeRen.SpecFileReader
 					break;
 
 				n++;
+				i = 0;
 			}
 
 			return lst;
@@ -138,13 +143,17 @@ namespace EldeRen.SpecFileReader
 			lst.Add(items[i] + items[i + 1]);
 			i += 2;
 
+			// Like a list, a predicate may span lines.
 			while (n < nltk.Count)
 			{
 				items = (StringCollection)nltk[n];
 				while (i < items.Count && items[i][0] != ')')
 				{
 					if (items[i][0] != ',')
+					{
 						lst.Add(parseItem(nltk, ref n, ref i));
+						items = (StringCollection)nltk[n];
+					}
 					i++;
 				}
 
@@ -152,6 +161,7 @@ namespace EldeRen.SpecFileReader
 					break;
 
 				n++;
+				i = 0;
 			}
 
 			return modifyFunctionObject(lst);
