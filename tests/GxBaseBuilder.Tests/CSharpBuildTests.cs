@@ -26,9 +26,7 @@ namespace GxBaseBuilder.Tests
 				["greeter.cs"] = "namespace Demo { public class greeter { } }",
 				["bin/.keep"] = "",
 			};
-			foreach (KeyValuePair<string, string> file in files ?? new Dictionary<string, string>())
-				model[file.Key] = file.Value;
-			string dir = Fixture.Folder(model);
+			string dir = Fixture.Folder(model, files);
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GxBaseBuilder.dll"), Path.Combine(dir, "GxBaseBuilder.dll"));
 			return dir;
 		}

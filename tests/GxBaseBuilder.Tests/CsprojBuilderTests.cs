@@ -24,9 +24,7 @@ namespace GxBaseBuilder.Tests
 				["web/library.bld"] = "/t:library\nSystem.Data.dll\n",
 				["web/Demo.Common.bld"] = "common.cs\n/r:lib/Extra.dll\n",
 			};
-			foreach (KeyValuePair<string, string> file in files ?? new Dictionary<string, string>())
-				model[file.Key] = file.Value;
-			return Fixture.Folder(model);
+			return Fixture.Folder(model, files);
 		}
 
 		/// <summary>Calls BuildCsProj from dir/web and puts back the process-wide state it sets.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,11 +15,14 @@ namespace GxBaseBuilder.Tests
 	/// </summary>
 	static class Fixture
 	{
-		/// <summary>Writes each "path" => "text" pair under a new temporary folder.</summary>
-		public static string Folder(Dictionary<string, string> files)
+		/// <summary>
+		/// Writes each "path" => "text" pair under a new temporary folder, the changes after the
+		/// files they replace.
+		/// </summary>
+		public static string Folder(Dictionary<string, string> files, Dictionary<string, string> changes = null)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "gxb" + Guid.NewGuid().ToString("N"));
-			foreach (KeyValuePair<string, string> file in files)
+			foreach (KeyValuePair<string, string> file in changes == null ? files : files.Where(f => !changes.ContainsKey(f.Key)).Concat(changes))
 			{
 				string path = Path.Combine(dir, file.Key);
 				Directory.CreateDirectory(Path.GetDirectoryName(path));
