@@ -36,11 +36,6 @@ namespace GxBaseBuilder.Tests
 			return Fixture.Call(dir, () => new RemotableBuilder().Build("bld15.info", "hello", "dll", 3), out output);
 		}
 
-		static string Text(string dir, string file)
-		{
-			return File.ReadAllText(Path.Combine(dir, file));
-		}
-
 		[Fact]
 		public void RemotableBuilderCompilesTheTarget()
 		{
@@ -109,7 +104,7 @@ namespace GxBaseBuilder.Tests
 			Assert.Equal(0, Fixture.Exec("mcs", "-t:library -out:EldeRen.Runtime.dll \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EldeRenRuntime.cs") + "\"", dir, out output));
 
 			Assert.True(Build(dir, out output), output);
-			string factory = Text(dir, "hello_CallFactory.cs");
+			string factory = Fixture.Text(dir, "hello_CallFactory.cs");
 			Assert.Contains("CompileAndExecute_hello( IGxContext context, string methodName ,  int a, out string b, ref short c )", factory);
 			Assert.Contains("CompileAndExecute_greeter( IGxContext context, string methodName  )", factory);
 			Assert.Contains("Compile_page( IGxContext context)", factory);

@@ -44,11 +44,6 @@ namespace GxBaseBuilder.Tests
 			}
 		}
 
-		static string Text(string dir, string file)
-		{
-			return File.ReadAllText(Path.Combine(dir, file));
-		}
-
 		[Fact]
 		public void WritesProjectsOfTargetsAndCommonAssembly()
 		{
@@ -56,13 +51,13 @@ namespace GxBaseBuilder.Tests
 			string output;
 			Assert.Equal(0, BuildCsProj(dir, out output, new Dictionary<string, string>(), "hello", "greeter"));
 
-			string hello = Text(dir, "build/hello/hello.csproj");
+			string hello = Fixture.Text(dir, "build/hello/hello.csproj");
 			Assert.Contains("<Project Guid=\"{6f9619ff-8b86-d011-b42d-00c04fc964ff}\" Type=\"Library\" Name=\"hello\">", hello);
 			Assert.Contains("<Compile Include = \"$(WebDirectory)\\hello.cs\" />", hello);
 			Assert.Contains("<ProjectReference Include=\"./../Demo.Common/Demo.Common.csproj\" />", hello);
 			Assert.Contains("<Reference Include=\"System.Data.dll\"", hello);
-			Assert.Contains("Name=\"greeter\"", Text(dir, "build/greeter/greeter.csproj"));
-			string common = Text(dir, "build/Demo.Common/Demo.Common.csproj");
+			Assert.Contains("Name=\"greeter\"", Fixture.Text(dir, "build/greeter/greeter.csproj"));
+			string common = Fixture.Text(dir, "build/Demo.Common/Demo.Common.csproj");
 			Assert.Contains("<Compile Include = \"$(WebDirectory)\\common.cs\" />", common);
 			Assert.Contains("<Reference Include=\"Extra.dll\"", common);
 			Assert.Contains("<Import Project=\"..\\..\\web\\Demo.Common.sdts.targets\" Condition=\"Exists('..\\..\\web\\Demo.Common.sdts.targets')\"/>", common);
@@ -87,7 +82,7 @@ namespace GxBaseBuilder.Tests
 
 			File.WriteAllText(Path.Combine(dir, "web/developermenu.bld"), "hello\ngreeter\n");
 			Assert.Equal(0, BuildCsProj(dir, out output, null, "developermenu"));
-			string menu = Text(dir, "build/developermenu/developermenu.csproj");
+			string menu = Fixture.Text(dir, "build/developermenu/developermenu.csproj");
 			Assert.Contains("<ProjectReference Include=\"./../hello/hello.csproj\" />", menu);
 			Assert.Contains("<ProjectReference Include=\"./../greeter/greeter.csproj\" />", menu);
 			Assert.True(File.Exists(Path.Combine(dir, "build/hello/hello.csproj")));
@@ -99,7 +94,7 @@ namespace GxBaseBuilder.Tests
 			string dir = Model(new Dictionary<string, string> { ["web/Reorganization.bld"] = "reorg.cs\n" });
 			string output;
 			Assert.Equal(0, BuildCsProj(dir, out output, null, "reorganization"));
-			Assert.Contains("<Compile Include = \"$(WebDirectory)\\reorg.cs\" />", Text(dir, "build/Reorganization/Reorganization.csproj"));
+			Assert.Contains("<Compile Include = \"$(WebDirectory)\\reorg.cs\" />", Fixture.Text(dir, "build/Reorganization/Reorganization.csproj"));
 		}
 
 		[Fact]
@@ -116,12 +111,12 @@ namespace GxBaseBuilder.Tests
 			});
 			string output;
 			Assert.Equal(0, BuildCsProj(dir, out output, new Dictionary<string, string> { ["Generator"] = "NETCORE" }, "api"));
-			string grpc = Text(dir, "build/api_grpc/api_grpc.csproj");
+			string grpc = Fixture.Text(dir, "build/api_grpc/api_grpc.csproj");
 			Assert.Contains("api_grpc_service.cs", grpc);
 			Assert.Contains("api_startup.cs", grpc);
-			Assert.Equal("launch api_grpc", Text(dir, "build/api_grpc/Properties/launchsettings.json"));
-			Assert.Equal("settings api_grpc", Text(dir, "build/api_grpc/appsettings.json"));
-			Assert.Equal("development api_grpc", Text(dir, "build/api_grpc/appsettings.Development.json"));
+			Assert.Equal("launch api_grpc", Fixture.Text(dir, "build/api_grpc/Properties/launchsettings.json"));
+			Assert.Equal("settings api_grpc", Fixture.Text(dir, "build/api_grpc/appsettings.json"));
+			Assert.Equal("development api_grpc", Fixture.Text(dir, "build/api_grpc/appsettings.Development.json"));
 		}
 	}
 }

@@ -32,6 +32,12 @@ namespace GxBaseBuilder.Tests
 			return dir;
 		}
 
+		/// <summary>The text of a file of a model folder.</summary>
+		public static string Text(string dir, string file)
+		{
+			return File.ReadAllText(Path.Combine(dir, file));
+		}
+
 		/// <summary>
 		/// Calls the library as its callers do: in dir, with csc=mcs, the console captured; puts the
 		/// current folder, the console and csc back afterwards.
