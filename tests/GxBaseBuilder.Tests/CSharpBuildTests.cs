@@ -60,17 +60,11 @@ namespace GxBaseBuilder.Tests
 		public void FailingCompileIsReported()
 		{
 			string dir = Model("", new Dictionary<string, string> { ["hello.cs"] = "class hello {" });
-			FieldInfo succeeded = typeof(CSharpPlatformBuilder).GetField("succedded", BindingFlags.NonPublic | BindingFlags.Static);
-			try
-			{
-				string output;
-				Assert.False(Build(dir, out output));
-				Assert.Contains("Compiling hello...failed", output);
-			}
-			finally
-			{
-				succeeded.SetValue(null, true);
-			}
+			string output;
+			Assert.False(Build(dir, out output));
+			Assert.Contains("Compiling hello...failed", output);
+			File.WriteAllText(Path.Combine(dir, "hello.cs"), "namespace Demo { public class hello { } }");
+			Assert.True(Build(dir, out output), output);
 		}
 
 		[Fact]

@@ -24,10 +24,9 @@ namespace EldeRen.Builder
 		internal const string DOTNET_NOLOGO = "-nologo";
 
 		/// <summary>
-		/// Static and never reset to true, so a single failure stays recorded for every later build
-		/// in the same process.
+		/// Cleared when one of this builder's compiles fails; EndBuildService returns it.
 		/// </summary>
-		private static bool succedded = true;
+		private bool succedded = true;
 
 		public bool isWebApp;
 		public bool isNetCore;
