@@ -18,7 +18,7 @@ namespace GxBaseBuilder.Tests
 		{
 			string dir = Fixture.Folder(new Dictionary<string, string>
 			{
-				["state.ari"] = "current_obj_i(hello, proc, 5).\n\nobj_parms_i(['int a', \"string b\"], [[a, in],\n[b, out]]).\npgm_main_i(proc, 7, x, [15,\namain]).\nis_pdf_i.\n",
+				["state.ari"] = "current_obj_i(hello,\nproc, 5).\n\nobj_parms_i(['int a', \"string b\"], [[a, in],\n[b, out]]).\npgm_main_i(proc, 7, x, [15,\namain]).\nis_pdf_i.\n",
 			});
 			SReader reader = new SReader();
 			reader.Read(Path.Combine(dir, "state.ari"));
