@@ -136,7 +136,7 @@ public class bldDemo : GxBaseBuilder
 	public override ItemCollection GetResBuildList()
 	{
 		ItemCollection items = new ItemCollection();
-		items.Add(""bin/messages.eng.dll"", ""messages.eng.txt"");
+		items.Add(""bin/messages files/messages.eng.dll"", ""messages.eng.txt"");
 		return items;
 	}
 
@@ -170,7 +170,7 @@ public class bldDemo : GxBaseBuilder
 			Assert.Equal(0, Fixture.Exec("mcs", "-nowarn:618 -r:GxBaseBuilder.dll bldDemo.cs", dir, out output));
 
 			Assert.Equal(0, Fixture.Exec("mono", "bldDemo.exe csc=mcs", dir, out output));
-			ResourceManager messages = new ResourceManager("messages.eng", Assembly.LoadFrom(Path.Combine(dir, "bin/messages.eng.dll")));
+			ResourceManager messages = new ResourceManager("messages.eng", Assembly.LoadFrom(Path.Combine(dir, "bin/messages files/messages.eng.dll")));
 			Assert.Equal("Hello\nWorld", messages.GetString("greeting"));
 			Assert.Equal("a=b", messages.GetString("equation"));
 			Assert.True(File.Exists(common));
@@ -227,6 +227,33 @@ public class bldDemo : GxBaseBuilder
 			Assert.True(File.Exists(Path.Combine(dir, "bin/page.dll")));
 			Assert.False(File.Exists(Path.Combine(dir, "bin/cust_bc.dll")));
 			Assert.True(File.Exists(Path.Combine(dir, "static/page.js")));
+
+			File.Delete(Path.Combine(dir, "page.cs"));
+			Assert.False(Build(dir, out output), output);
+			Assert.Contains("page.cs is unavailable", output);
+		}
+
+		[Fact]
+		public void DescriptionLoadsStateWithoutAMonitor()
+		{
+			string dir = Model("", new Dictionary<string, string>
+			{
+				["state/state15_1_hello.ari"] = "current_obj_i(hello, proc, 5).\nobj_parms_i(['IGxContext context', 'int a'], [[context, in], [a, in]]).\ncalled_tree_i(hello, x, 1, 9).\n",
+				["state/state15_1_bad.ari"] = "current_obj_i(bad, proc, 6).\nij_object_dependency(bad).\n",
+			});
+			string output;
+			Assert.True(Fixture.Call(dir, () =>
+			{
+				PlatformBuilder platform = new AssemblyBuilder(new ListDictionary(), "bld15.info", 0, false).GetPlatformBuilder();
+				CSharpObjectBuildDescription hello = new CSharpObjectBuildDescription(), bad = new CSharpObjectBuildDescription();
+				hello.LoadPlatformInfo(platform, ObjectReferenceType.InnerRef);
+				bad.LoadPlatformInfo(platform, ObjectReferenceType.InnerRef);
+				ObjectNamesStore names = new ObjectNamesStore(1, 15);
+				MainInfoStore mains = new MainInfoStore(1, "./", 15);
+				return hello.Load("hello", "state/state15_1_hello.ari", names, mains, BuildType.Normal, true, "static/")
+					&& !bad.Load("bad", "state/state15_1_bad.ari", names, mains, BuildType.Normal, true, "static/");
+			}, out output), output);
+			Assert.Contains("Could not process bad", output);
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace GxBaseBuilder.Tests
 				["web/greeter.cs"] = "",
 				["web/CSProj.template"] = "<Project Guid=\"{Guid}\" Type=\"{OutputType}\" Name=\"{AssemblyName}\">\n{CompileItems}{ProjectReference}{ExternalReference}{MSBuildImport}</Project>\n",
 				["web/library.bld"] = "/t:library\nSystem.Data.dll\n",
-				["web/Demo.Common.bld"] = "common.cs\n/r:lib/Extra.dll\n",
+				["web/Demo.Common.bld"] = "common.cs\n/r:lib/Extra.dll\n/r:Bare.dll\n",
 			};
 			return Fixture.Folder(model, files);
 		}
@@ -60,6 +60,7 @@ namespace GxBaseBuilder.Tests
 			string common = Fixture.Text(dir, "build/Demo.Common/Demo.Common.csproj");
 			Assert.Contains("<Compile Include = \"$(WebDirectory)\\common.cs\" />", common);
 			Assert.Contains("<Reference Include=\"Extra.dll\"", common);
+			Assert.Contains("<Reference Include=\"Bare.dll\"", common);
 			Assert.Contains("<Import Project=\"..\\..\\web\\Demo.Common.sdts.targets\" Condition=\"Exists('..\\..\\web\\Demo.Common.sdts.targets')\"/>", common);
 
 			DateTime old = DateTime.Now.AddHours(-1);
@@ -68,6 +69,31 @@ namespace GxBaseBuilder.Tests
 			Assert.Equal(0, BuildCsProj(dir, out output, new Dictionary<string, string>(), "hello", "greeter"));
 			Assert.Equal(old, File.GetLastWriteTime(Path.Combine(dir, "build/hello/hello.csproj")));
 			Assert.Equal(old, File.GetLastWriteTime(Path.Combine(dir, "build/Demo.Common/Demo.Common.csproj")));
+		}
+
+		[Fact]
+		public void XmlDescriptionWritesTheProjectsOfItsTargetsInMSBuildMode()
+		{
+			string dir = Model(new Dictionary<string, string>
+			{
+				["web/hello.xml"] = "<ObjectBuildDescription xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"CSharpObjectBuildDescription\">" +
+					"<FullName>hello</FullName><TargetType>dll</TargetType><References><ObjectReference><Reference>page</Reference><Type>InnerRef</Type></ObjectReference></References></ObjectBuildDescription>",
+				["web/state/state15_1_page.ari"] = "current_obj_i(page, web, 7).\n",
+				["web/page.cs"] = "",
+				["web/page.js"] = "",
+			});
+			string output;
+			EldeRen.Builder.GxBaseBuilder.CompileWithMSBuild = true;
+			try
+			{
+				Assert.True(Fixture.Call(Path.Combine(dir, "web"), () => new RemotableBuilder().BuildFromXml("bld15.info", "hello.xml", 3), out output), output);
+			}
+			finally
+			{
+				EldeRen.Builder.GxBaseBuilder.CompileWithMSBuild = false;
+			}
+			Assert.True(File.Exists(Path.Combine(dir, "build/hello/hello.csproj")));
+			Assert.True(File.Exists(Path.Combine(dir, "build/page/page.csproj")));
 		}
 
 		[Fact]

@@ -200,9 +200,9 @@ namespace EldeRen.Builder
 			}
             Process p = exec(JAVAC, CFLAGS + " " + sources, ".");
 			p.Start();
-			// stderr is read to the end before WaitForExit so a full pipe cannot block javac.
-			// stdout is redirected but never read, so heavy stdout output could still stall the
-			// process.
+			// stderr is read to the end before WaitForExit and stdout is drained in the
+			// background, so a full pipe cannot block javac.
+			p.StandardOutput.ReadToEndAsync();
 			string error = p.StandardError.ReadToEnd();
 			p.WaitForExit();
 			int r = p.ExitCode;

@@ -71,7 +71,7 @@ namespace EldeRen.Builder
 			mainReferencesChecked = new Hashtable();
 			processedItems        = new Hashtable();
 
-            monitor = new AssemblyBuilderMonitor(traceLevel);
+            monitor = new AssemblyBuilderMonitor(this.traceLevel);
 			stateCache = new Hashtable();
 			// The generator number comes from the info file. This means loadBuildInfo must run
 			// before the platform builder is chosen, and an unknown number throws.
@@ -108,100 +108,102 @@ namespace EldeRen.Builder
 		
 		private void loadBuildInfo(String infoName)
 		{
-			StreamReader readInfo = new StreamReader(infoName);
-			String      inputLine;
-
-            while ((inputLine = readInfo.ReadLine()) != null)
+			using (StreamReader readInfo = new StreamReader(infoName))
 			{
-				// Splitting on '=' means a value that contains '=' keeps only the text before the
-				// second '='. A known key with no '=' throws IndexOutOfRange, while unknown keys
-				// without a value are ignored.
-				String[] part = inputLine.Split('=');
+				String      inputLine;
 
-				// Keys are matched without regard to case, but values are used untrimmed except
-				// for the flag and build-type checks.
-				switch (part[0].ToUpperInvariant())
+	            while ((inputLine = readInfo.ReadLine()) != null)
 				{
-					case "GENERATORNUMBER":
-						generatorNo = Convert.ToInt16(part[1]);
-						break;
-					case "MODELNUMBER":
-						modelNo = Convert.ToInt16(part[1]);
-						break;
-                    case "STATEPATH":
-						statePath = part[1];
-						break;
-					case "COMPILEPATH":
-						compilePath = part[1];
-						break;
-					case "TRACELEVEL":
-						this.traceLevel = Convert.ToInt16(part[1]);
-						break;
-                    case "MODELPATH":
-						mmPath = part[1];
-						break;
-					case "BUILDTYPE":
-						// Any other build type leaves the default Normal in place.
-						if (part[1].Trim().ToLower() == "prototype")
-						{
-							assemblyBuildType = BuildType.Prototype;
-						}
-						else if (part[1].Trim().ToLower() == "forcetree")
-						{
-							assemblyBuildType = BuildType.ForceTreeInclusion;
-						}
-						else if (part[1].Trim().ToLower() == "build")
-						{
-							assemblyBuildType = BuildType.Build;
-						}
-						break;
-					case "APPNAMESPACE":
-						appNameSpace = part[1];
-						break;
-					case "DESTPATH":
-					    destinationPath = part[1];
-						break;
-					case "STATICPATH":
-						staticPath = part[1];
-						break;
-					case "HELPPATH":
-						helpPath = part[1];
-						break;
-					case "THREETIERWEB":
-						// Flags are true only for "YES", ignoring case and surrounding spaces.
-						distributedExecution = part[1].ToUpper().Trim().Equals("YES");
-						break;
-					case "ISJAKARTAEE":
-						isJakartaEE = part[1].ToUpper().Trim().Equals("YES");
-						break;
-					case "THREETIER":
-						distributedExecutionWIN = part[1].ToUpper().Trim().Equals("YES");
-						break;
-					case "WEBSTATICFILES":
-						webStaticFiles = part[1];
-						break;
-					case "WEBSTATICFILESTRY":
-						webStaticFilesTry = part[1];
-						break;
-					case "WEBSTATICDIRECTORIES":
-						webStaticDirectories = part[1];
-						break;
-					case "ADDITIONALCLASSES":
-						additionalClasses = part[1];
-						break;
-					case "ADDITIONALFILES":
-						additionalFiles = part[1];
-						break;
-					default:
-						if (part.Length > 1) {
-							// Unknown keys are kept with their original case for the platform
-							// builder. A later duplicate overwrites an earlier one.
-							otherBuildInfo[part[0]] = part[1];
-						 }
-						break;
+					// Splitting on '=' means a value that contains '=' keeps only the text before the
+					// second '='. A known key with no '=' throws IndexOutOfRange, while unknown keys
+					// without a value are ignored.
+					String[] part = inputLine.Split('=');
+
+					// Keys are matched without regard to case, but values are used untrimmed except
+					// for the flag and build-type checks.
+					switch (part[0].ToUpperInvariant())
+					{
+						case "GENERATORNUMBER":
+							generatorNo = Convert.ToInt16(part[1]);
+							break;
+						case "MODELNUMBER":
+							modelNo = Convert.ToInt16(part[1]);
+							break;
+	                    case "STATEPATH":
+							statePath = part[1];
+							break;
+						case "COMPILEPATH":
+							compilePath = part[1];
+							break;
+						case "TRACELEVEL":
+							this.traceLevel = Convert.ToInt16(part[1]);
+							break;
+	                    case "MODELPATH":
+							mmPath = part[1];
+							break;
+						case "BUILDTYPE":
+							// Any other build type leaves the default Normal in place.
+							if (part[1].Trim().ToLower() == "prototype")
+							{
+								assemblyBuildType = BuildType.Prototype;
+							}
+							else if (part[1].Trim().ToLower() == "forcetree")
+							{
+								assemblyBuildType = BuildType.ForceTreeInclusion;
+							}
+							else if (part[1].Trim().ToLower() == "build")
+							{
+								assemblyBuildType = BuildType.Build;
+							}
+							break;
+						case "APPNAMESPACE":
+							appNameSpace = part[1];
+							break;
+						case "DESTPATH":
+						    destinationPath = part[1];
+							break;
+						case "STATICPATH":
+							staticPath = part[1];
+							break;
+						case "HELPPATH":
+							helpPath = part[1];
+							break;
+						case "THREETIERWEB":
+							// Flags are true only for "YES", ignoring case and surrounding spaces.
+							distributedExecution = part[1].ToUpper().Trim().Equals("YES");
+							break;
+						case "ISJAKARTAEE":
+							isJakartaEE = part[1].ToUpper().Trim().Equals("YES");
+							break;
+						case "THREETIER":
+							distributedExecutionWIN = part[1].ToUpper().Trim().Equals("YES");
+							break;
+						case "WEBSTATICFILES":
+							webStaticFiles = part[1];
+							break;
+						case "WEBSTATICFILESTRY":
+							webStaticFilesTry = part[1];
+							break;
+						case "WEBSTATICDIRECTORIES":
+							webStaticDirectories = part[1];
+							break;
+						case "ADDITIONALCLASSES":
+							additionalClasses = part[1];
+							break;
+						case "ADDITIONALFILES":
+							additionalFiles = part[1];
+							break;
+						default:
+							if (part.Length > 1) {
+								// Unknown keys are kept with their original case for the platform
+								// builder. A later duplicate overwrites an earlier one.
+								otherBuildInfo[part[0]] = part[1];
+							 }
+							break;
+					}
 				}
+				readInfo.Close();
 			}
-			readInfo.Close();
 			return;
 		}
 
@@ -296,9 +298,9 @@ namespace EldeRen.Builder
 			}
 
 			target.FullName="developermenu";
-			// The developer menu is built unconditionally against the references gathered above. A
-			// null root means the MSBuild root-reference path must not be reached from it.
-			Boolean buildOK = Build1(target, BuildStatus.Required, true, null);
+			// The developer menu is built unconditionally against the references gathered above,
+			// as its own root.
+			Boolean buildOK = Build1(target, BuildStatus.Required, true, target);
 			platformBuilder.EndBuild(target);
 			return buildOK;
 		}
@@ -715,14 +717,16 @@ namespace EldeRen.Builder
 				}
 			}
 			
-			// SourceUnavailable is kept only in the per-call table. A later check of the same
-			// target can then try again instead of reading a cached failure.
+			// SourceUnavailable is kept only in the per-call table, and a target's provisional
+			// seed is dropped. A later check of the same target can then try again instead of
+			// reading a cached result.
 			if (item.IsTarget && needBuild != BuildStatus.SourceUnavailable)
 			{
 				mainReferencesChecked[item.FullName] = needBuild;
 			}
 			else
 			{
+				if (item.IsTarget) mainReferencesChecked.Remove(item.FullName);
 				sourceReferencesChecked[item.FullName] = needBuild;
 			}
 
@@ -1001,19 +1005,21 @@ namespace EldeRen.Builder
 		
 		public Boolean BuildFromXML(String fileName)
 		{
-			XmlTextReader reader = new XmlTextReader(fileName);
-			// Setting the resolver to null stops the reader from fetching external entities or
-			// DTDs.
-			reader.XmlResolver = null;
-			XmlSerializer xmlDeserializer = new XmlSerializer(typeof (ObjectBuildDescription));
+			using (XmlTextReader reader = new XmlTextReader(fileName))
+			{
+				// Setting the resolver to null stops the reader from fetching external entities or
+				// DTDs.
+				reader.XmlResolver = null;
+				XmlSerializer xmlDeserializer = new XmlSerializer(typeof (ObjectBuildDescription));
 
-			ObjectBuildDescription target = (ObjectBuildDescription) xmlDeserializer.Deserialize (reader); 
-			// Platform info must be attached before the build, since the deserialized description
-			// has none.
-			target.LoadPlatformInfo(platformBuilder, ObjectReferenceType.InnerRef);
-			reader.Close ();
-			// A null root works here only while the MSBuild root-reference branch is not taken.
-			return Build(target, true, null);
+				ObjectBuildDescription target = (ObjectBuildDescription) xmlDeserializer.Deserialize (reader); 
+				// Platform info must be attached before the build, since the deserialized
+				// description has none.
+				target.LoadPlatformInfo(platformBuilder, ObjectReferenceType.InnerRef);
+				reader.Close ();
+				// The target is its own root, as in Build(objName, targetType).
+				return Build(target, true, target);
+			}
 		}
 
 	}

@@ -289,8 +289,11 @@ namespace EldeRen.Builder
 					{
 						lineStr = line as String;
 					}
-					monitor.Msg(1, "Error processing '" + objName + "' state file [parsing '" + lineStr + "']", 0, 0);
-					monitor.Msg(1, "Exception: " + e.Message, 0, 0);
+					if (monitor != null)
+					{
+						monitor.Msg(1, "Error processing '" + objName + "' state file [parsing '" + lineStr + "']", 0, 0);
+						monitor.Msg(1, "Exception: " + e.Message, 0, 0);
+					}
 					Console.WriteLine("Could not process " + objName + " successfully [parsing '" + lineStr + "'].\n" + e.Message);
 					// A bad line does not stop loading; the remaining lines are still processed
 					// and the overall result becomes false.
@@ -697,19 +700,21 @@ namespace EldeRen.Builder
 
 		public int exec(String file, String args, String wd, out string output)
 		{
-			System.Diagnostics.Process p = new System.Diagnostics.Process();
-			p.StartInfo.FileName = file;
-			p.StartInfo.Arguments = args;
-			p.StartInfo.WorkingDirectory = wd;
-			p.StartInfo.CreateNoWindow = true;
-			p.StartInfo.UseShellExecute = false;
-			p.StartInfo.RedirectStandardOutput = true;
-			p.Start();
-			// Output is read to the end before waiting for exit, so a child that fills the pipe
-			// does not block. Standard error is not redirected.
-			output = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			return p.ExitCode;
+			using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+			{
+				p.StartInfo.FileName = file;
+				p.StartInfo.Arguments = args;
+				p.StartInfo.WorkingDirectory = wd;
+				p.StartInfo.CreateNoWindow = true;
+				p.StartInfo.UseShellExecute = false;
+				p.StartInfo.RedirectStandardOutput = true;
+				p.Start();
+				// Output is read to the end before waiting for exit, so a child that fills the pipe
+				// does not block. Standard error is not redirected.
+				output = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return p.ExitCode;
+			}
 		}
 
 		public string getenv(string name)
@@ -854,7 +859,7 @@ namespace EldeRen.Builder
 			else
 			{
 				string logMsg = "Object [" + objClass + "," + id + "] was not generated or GX?PRO??.??? does not exist";
-				monitor.Msg(3, logMsg, 0, 0);
+				if (monitor != null) monitor.Msg(3, logMsg, 0, 0);
 				return "";
 			}
 		}

@@ -505,9 +505,10 @@ namespace EldeRen.Builder
 										//If the /r: has a path of other directory doesn't make sense because all references will be at the same buid directory.
 										int posA = fileContent.LastIndexOf('/');
 										int posB = fileContent.LastIndexOf('\\');
-										int filePos = Math.Max(posA, posB);
 										// Only the file name after the last slash or backslash is
-										// kept; references without any separator are skipped here.
+										// kept; the "/r:" prefix ends at index 2, so a bare file
+										// name is kept whole.
+										int filePos = Math.Max(Math.Max(posA, posB), 2);
 										if (filePos >= 0)
 											obj.addReference(new ObjectReference(fileContent.Substring(filePos + 1), ObjectReferenceType.ExternalAssembly));
 									}
@@ -794,6 +795,7 @@ namespace EldeRen.Builder
 		public override void LoadPlatformInfo(PlatformBuilder platformBuilder, ObjectReferenceType refType)
 		{
 			objCalledInfoStore = new Hashtable();
+			parms = new ArrayList();
 			this.platformBuilder = (CSharpPlatformBuilder)platformBuilder;
 			ReferenceType = refType;
 		}

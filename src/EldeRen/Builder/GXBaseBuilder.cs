@@ -344,7 +344,7 @@ namespace EldeRen.Builder
 			// The intermediate .resources file is embedded into a library and then deleted. A
 			// failed delete is ignored.
 			string resName = ResourceBuilder.Build(simpleName, System.IO.Path.GetFileNameWithoutExtension(simpleName) + ".resources");
-			Utils.ExecuteAndWait(this.getenv("csc"), NOLOGO + " /w:0 /res:" + resName + " /t:library /out:" + target, ".");
+			Utils.ExecuteAndWait(this.getenv("csc"), NOLOGO + " /w:0 /res:" + resName + " /t:library \"/out:" + target + "\"", ".");
 			try
 			{
 				File.Delete(resName);

@@ -160,7 +160,7 @@ namespace EldeRen.Builder
 					{
 						platformBuilder.CopyFolder(package + "\\jaxws", platformBuilder.destinationPath + package + "\\jaxws", (ObjectBuildDescription) this, "*.class", platformBuilder.destinationPath);
 					}
-					copyFiles();  
+					ok = copyFiles();
 				}
 			}
 			else

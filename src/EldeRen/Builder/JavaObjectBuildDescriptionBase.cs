@@ -51,14 +51,17 @@ namespace EldeRen.Builder {
 			p.Start();
 			string err;
 			
-			// jvc writes diagnostics to standard output, javac to standard error; only the chosen
-			// stream is read before waiting.
+			// jvc writes diagnostics to standard output, javac to standard error; the chosen stream
+			// is read before waiting and the other is drained in the background, so a full pipe
+			// cannot block the compiler.
 			if (compiler.Contains("jvc.exe"))
 			{
+				p.StandardError.ReadToEndAsync();
 				err = p.StandardOutput.ReadToEnd();
 			}
 			else
 			{
+				p.StandardOutput.ReadToEndAsync();
 				err = p.StandardError.ReadToEnd();
 			}
 
@@ -100,6 +103,7 @@ namespace EldeRen.Builder {
 
 			Process p = exec(SOAPcompiler, @"-cp ;." + SOAPjars + ";.;gxcommon.jar " + SOAPcompilerMain + " " + source, ".");
 			p.Start();
+			p.StandardOutput.ReadToEndAsync();
 			string err = p.StandardError.ReadToEnd();
 			p.WaitForExit();
 			int exitCode = p.ExitCode;
@@ -125,6 +129,7 @@ namespace EldeRen.Builder {
 		protected bool copyFiles()
 		{
 			ArrayList toCopy = getFilesToCopy();
+			bool ok = true;
 			for (int i = 0; i < toCopy.Count; i++)
 			{
 				string file = ((string[]) toCopy[i]) [0];
@@ -138,15 +143,17 @@ namespace EldeRen.Builder {
 				platformBuilder.monitor.Msg(2, "Copying: " + file + " to " + destPath + file, 2, -2);
 				try
 				{
-					// Copy failures are printed and skipped, so this method always returns true.
+					// A failed copy is printed and skipped; the others are still copied and the
+					// result is false.
 					File.Copy(file, destPath + file, true);
 				}
 				catch (Exception e)
 				{ 
 					Console.WriteLine(e.Message);
+					ok = false;
 				}
 			}
-			return true;
+			return ok;
 		}
 
 		public void addFileToCopy(string file, string destPath)

@@ -11,12 +11,14 @@ namespace EldeRen.Builder
 		/// </summary>
 		public static int  ExecuteAndWait(string file, string args, string wd)
 		{
-            Process p = new Process() {  StartInfo = { FileName = file, Arguments = args, WorkingDirectory = wd, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true} };
-			p.Start();
-			string output = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			System.Console.Write(output);
-			return p.ExitCode;
+            using (Process p = new Process() {  StartInfo = { FileName = file, Arguments = args, WorkingDirectory = wd, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true} })
+			{
+				p.Start();
+				string output = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				System.Console.Write(output);
+				return p.ExitCode;
+			}
 		}
 
         /// <summary>
