@@ -184,19 +184,19 @@ namespace EldeRen.Builder
 			if (!platformBuilder.getenv("CFLAGS", "-O").Contains("Xmx"))
 				XMX = " -J-Xmx512m ";
 
-			string S_T = " -source 1.8 -target 1.8 ";
-			string CFLAGS = platformBuilder.getenv("CFLAGS", "-O") + XMX + platformBuilder.getenv("-classpath", "") + S_T;
+			string sourceTarget = " -source 1.8 -target 1.8 ";
+			string CFLAGS = platformBuilder.getenv("CFLAGS", "-O") + XMX + platformBuilder.getenv("-classpath", "") + sourceTarget;
 
-            string FNAMESFile = "";
-			bool windowsFile = false;
+            string tempFile = "";
+			bool mustDelete = false;
 			// Long source lists go to a javac @argfile so the command line stays within Windows
 			// length limits. The temp file is deleted after javac exits.
 			if (sources.Length > 30000)
 			{
-				FNAMESFile = Path.GetTempFileName();	
-				File.WriteAllText(FNAMESFile, sources);
-				sources = "@\"" + FNAMESFile + "\"";
-				windowsFile = true;
+				tempFile = Path.GetTempFileName();	
+				File.WriteAllText(tempFile, sources);
+				sources = "@\"" + tempFile + "\"";
+				mustDelete = true;
 			}
             Process p = exec(JAVAC, CFLAGS + " " + sources, ".");
 			p.Start();
@@ -206,8 +206,8 @@ namespace EldeRen.Builder
 			string error = p.StandardError.ReadToEnd();
 			p.WaitForExit();
 			int r = p.ExitCode;
-			if (windowsFile)
-				File.Delete(FNAMESFile);
+			if (mustDelete)
+				File.Delete(tempFile);
 			if (r != 0)
 				System.Console.WriteLine(error);
 			return r;
@@ -397,10 +397,10 @@ namespace EldeRen.Builder
 
 					if (name.Contains("\\"))
 					{
-						int size = name.LastIndexOf("\\");
+						int pos = name.LastIndexOf("\\");
 						// Drops the first character after the last backslash, e.g. "dir\aname"
 						// becomes "dir\name".
-						nameStub = name.Substring(0, size + 1) + name.Substring(size + 2);
+						nameStub = name.Substring(0, pos + 1) + name.Substring(pos + 2);
 					}
 					else
 					{

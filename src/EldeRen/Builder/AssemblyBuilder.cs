@@ -219,37 +219,35 @@ namespace EldeRen.Builder
 
 	    public Boolean BuildAll(String targetType)
 		{
-			// Despite its name, anyError holds overall success. It starts true and any failed
-			// Build clears it.
-			Boolean anyError = true;
-			// This local list hides the field objectNames, so the field passed to each Build call
-			// is not reloaded.
-			ObjectNamesStore objectNames = new ObjectNamesStore(modelNo, generatorNo);
+			// Any failed Build clears allBuilt.
+			Boolean allBuilt = true;
+			// The field objectNames, passed to each Build call, is not reloaded.
+			ObjectNamesStore localObjectNames = new ObjectNamesStore(modelNo, generatorNo);
 
-			objectNames.loadAllGXPCommon();
+			localObjectNames.loadAllGXPCommon();
 		
 			if (isWebGenerator())
 			{
-				objectNames.loadAllGXPWeb();
+				localObjectNames.loadAllGXPWeb();
 			}
 			if (isWinGenerator())
 			{
-				objectNames.loadAllGXPWin();
+				localObjectNames.loadAllGXPWin();
 			}
-			foreach (String nameObj in objectNames.Names)
+			foreach (String nameObj in localObjectNames.Names)
 			{
 				// Blank names are skipped.
 				if (nameObj.Trim().Length != 0)
 				{
 					if (!Build(nameObj, targetType))
 					{
-						anyError = false;
+						allBuilt = false;
 					}
 				}
 				
 			}
 			
-			return anyError;
+			return allBuilt;
 		}
 		
 		public Boolean BuildAllJava(String targetType)
@@ -300,7 +298,7 @@ namespace EldeRen.Builder
 			target.FullName="developermenu";
 			// The developer menu is built unconditionally against the references gathered above,
 			// as its own root.
-			Boolean buildOK = Build1(target, BuildStatus.Required, true, target);
+			Boolean buildOK = BuildWithStatus(target, BuildStatus.Required, true, target);
 			platformBuilder.EndBuild(target);
 			return buildOK;
 		}
@@ -363,11 +361,11 @@ namespace EldeRen.Builder
 					}
 					return false;
 				default:
-					return Build1(target, needBuild, compilationOK, rootObject);
+					return BuildWithStatus(target, needBuild, compilationOK, rootObject);
 			}
 		}
 		
-		private Boolean Build1(ObjectBuildDescription target, BuildStatus needBuild, Boolean compilationOK, ObjectBuildDescription rootObj)
+		private Boolean BuildWithStatus(ObjectBuildDescription target, BuildStatus needBuild, Boolean compilationOK, ObjectBuildDescription rootObj)
 		{
 			monitor.Msg(2, "Start building " + target.FullName, 0, 2);
 
@@ -585,7 +583,7 @@ namespace EldeRen.Builder
 		}
 
 		
-		public BuildStatus NeedBuild(ObjectBuildDescription item, ObjectBuildDescription target, Hashtable sourceReferencesChecked, ref Boolean stateLoadError)
+		public BuildStatus NeedBuild(ObjectBuildDescription item, ObjectBuildDescription target, Hashtable sourceReferencesChecked, ref Boolean compilationOK)
 		{
 			DateTime targetTime = getFileTimeStamp(target.AssemblyName);
 
@@ -656,14 +654,14 @@ namespace EldeRen.Builder
 				foreach (ObjectReference objRef in item.References)
 				{
 					String  refName = objRef.Reference;
-					ObjectBuildDescription reference = loadCached(objRef, platformBuilder.buildInfoPath(statePath, generatorNo, modelNo, refName), monitor, ref stateLoadError);
+					ObjectBuildDescription reference = loadCached(objRef, platformBuilder.buildInfoPath(statePath, generatorNo, modelNo, refName), monitor, ref compilationOK);
 
 					if (reference.IsTarget)
 					{
 						// A target reference is measured against its own assembly with a fresh
 						// table. Its result is cached in mainReferencesChecked, so each target is
 						// evaluated only once per builder.
-						if (NeedBuild(reference, reference, new Hashtable(), ref stateLoadError) != BuildStatus.UpToDate)
+						if (NeedBuild(reference, reference, new Hashtable(), ref compilationOK) != BuildStatus.UpToDate)
 						{
 							needBuild = BuildStatus.ReferenceRequired;                          
 						}
@@ -673,7 +671,7 @@ namespace EldeRen.Builder
 						// A non-target reference is source that compiles into this target, so its
 						// time is compared with this target's assembly. It shares the visited
 						// table so that cycles end.
-						BuildStatus referenceStatus = NeedBuild(reference, target, sourceReferencesChecked, ref stateLoadError);
+						BuildStatus referenceStatus = NeedBuild(reference, target, sourceReferencesChecked, ref compilationOK);
 						
 						if (referenceStatus != BuildStatus.UpToDate)
 						{
@@ -815,7 +813,7 @@ namespace EldeRen.Builder
 			return compilationOK;
 		}
 		
-		public BuildStatus NeedBuildOne(ObjectBuildDescription item, ObjectBuildDescription target, Hashtable sourceReferencesChecked, ref Boolean stateLoadError)
+		public BuildStatus NeedBuildOne(ObjectBuildDescription item, ObjectBuildDescription target, Hashtable sourceReferencesChecked, ref Boolean compilationOK)
 		{
 			if (sourceReferencesChecked.Contains(item.FullName))
 			{
@@ -842,7 +840,7 @@ namespace EldeRen.Builder
 				foreach(ObjectReference objRef in item.References)
 				{
 					String  refName = objRef.Reference;
-					ObjectBuildDescription reference = loadCached(objRef, platformBuilder.buildInfoPath(statePath, generatorNo, modelNo, refName), monitor, ref stateLoadError);
+					ObjectBuildDescription reference = loadCached(objRef, platformBuilder.buildInfoPath(statePath, generatorNo, modelNo, refName), monitor, ref compilationOK);
 						
 					if (getFileTimeStamp(reference.SourceName) > getFileTimeStamp(target.AssemblyName))
 					{
@@ -912,7 +910,7 @@ namespace EldeRen.Builder
 			}
 		}		
         
-		internal ObjectBuildDescription loadCached (ObjectReference objRef, String path, AssemblyBuilderMonitor monitor, ref Boolean stateLoadError) 
+		internal ObjectBuildDescription loadCached (ObjectReference objRef, String path, AssemblyBuilderMonitor monitor, ref Boolean compilationOK) 
 		{
 			String objectName = objRef.Reference;
 			if (stateCache.Contains(objectName))
@@ -986,12 +984,12 @@ namespace EldeRen.Builder
 				item.Force=true;
 			}
 			
-           	// A failed Load clears the caller's flag, which the callers treat as "compilation OK".
+           	// A failed Load clears the caller's compilationOK flag.
            	// The item is still cached and returned, so later lookups of that name reuse the
            	// partly loaded state without reporting the failure again.
            	if (!item.Load(objectName, path, monitor, objectNames, mainInfo, assemblyBuildType, isWebGenerator(), isNetDeveloperMenu, staticPath))
 			{
-				stateLoadError = false;
+				compilationOK = false;
 			}
 
 			stateCache[objectName] = new StateCacheItem(DateTime.Now, item);

@@ -279,9 +279,9 @@ namespace EldeRen.Builder
 					if (line != null)
 					{
 						lineStr = (String)((ArrayList)line)[0];
-						for (int i2 = 1; i2 < (((ArrayList)line).Count) - 1; i2++)
+						for (int i = 1; i < (((ArrayList)line).Count) - 1; i++)
 						{
-							lineStr += (String)((ArrayList)line)[i2] + ", ";
+							lineStr += (String)((ArrayList)line)[i] + ", ";
 						}
 						lineStr += (String)((ArrayList)line)[((ArrayList)line).Count - 1] + ")";
 					}
@@ -965,13 +965,13 @@ namespace EldeRen.Builder
 	public class MainInfoStore
 	{
 		Hashtable mains;  // object prefix based (id)
-		Hashtable mains1; // object name based
+		Hashtable mainNames; // object name based
 		Hashtable generateObject; //SDT
 
 		public MainInfoStore(short modelNo, string mmPath, short generatorNo)
 		{
 			mains = new Hashtable();
-			mains1 = new Hashtable();
+			mainNames = new Hashtable();
 			generateObject = new Hashtable();
 
 			string fname = mmPath + "MM" + modelNo + ".ari";
@@ -999,7 +999,7 @@ namespace EldeRen.Builder
                 if ((String)pred[0] == "pgm_main_i(" && (String)((ArrayList)pred[4])[1] == generatorNo.ToString())
 				{
 					mains[mainId((string)pred[1], (string)pred[2])] = true;
-					mains1[((string)pred[3]).ToLower()] = ((String)((ArrayList)pred[4])[2]).ToLower();
+					mainNames[((string)pred[3]).ToLower()] = ((String)((ArrayList)pred[4])[2]).ToLower();
 				}
 				// Objects with a GENERATE property are recorded, and NotGenerateObject returns
 				// true for them. Lookups must use lower-case names.
@@ -1018,7 +1018,7 @@ namespace EldeRen.Builder
 
 		public string GetMainName(string objName)
 		{
-			return (string)mains1[objName];
+			return (string)mainNames[objName];
 		}
 
 		public bool NotGenerateObject(string objName)

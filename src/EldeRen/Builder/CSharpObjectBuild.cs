@@ -236,10 +236,10 @@ namespace EldeRen.Builder
 						if (GxBaseBuilder.properties["Generator"].Equals(Generators.NETCORE.ToString()))
 						{
 							string projLocation = AssemblyShortName.ToLower().Replace(".", "\\");
-							string gRPCSvc = projLocation + "_grpc_service";
-							string gRPCSpsvc = projLocation + "_startup";
-							sourcesToInclude[gRPCSvc] = new CalledObject(gRPCSvc + ".cs", gRPCSvc);
-							sourcesToInclude[gRPCSpsvc] = new CalledObject(gRPCSpsvc + ".cs", gRPCSpsvc);
+							string gRPCService = projLocation + "_grpc_service";
+							string gRPCStartup = projLocation + "_startup";
+							sourcesToInclude[gRPCService] = new CalledObject(gRPCService + ".cs", gRPCService);
+							sourcesToInclude[gRPCStartup] = new CalledObject(gRPCStartup + ".cs", gRPCStartup);
 							BuildCSproj(null, this, sourcesToInclude, string.Format("{0}.Common", appNameSpace), false, "CsSvc.template", "_grpc");
 							BuildConfigFile(AssemblyShortName);
 						}
@@ -285,12 +285,12 @@ namespace EldeRen.Builder
 
 			sw.WriteLine("internal class ObjectFactory {");
 			bool isConfigureToBeAdded = false;
-			foreach (CalledObject kvp in sourcesToInclude)
+			foreach (CalledObject calledObj in sourcesToInclude)
 			{
-				string objectName = kvp.ClassName;
+				string objectName = calledObj.ClassName;
 				// The object's own source is listed under its class name, so it is looked up by
 				// full name to match the key set in endStateLoad.
-				if (kvp.SourceName == obj.SourceName)
+				if (calledObj.SourceName == obj.SourceName)
 					objectName = obj.FullName;
 
 				ObjectCalledInfo objInfo = (ObjectCalledInfo)objCalledInfoStore[objectName];
@@ -476,7 +476,7 @@ namespace EldeRen.Builder
 			}
 			sw.Close();
 		}
-		public void BuildCSProjFromRsp(AssemblyBuilder ab, string appNamespace, ObjectBuildDescription obj, List<string> rspList, bool isReor = false)
+		public void BuildCSProjFromRsp(AssemblyBuilder ab, string appNamespace, ObjectBuildDescription obj, List<string> rspList, bool isReorg = false)
 		{
 			if (rspList != null && rspList.Count > 0)
 			{
@@ -520,11 +520,11 @@ namespace EldeRen.Builder
 							}
 						}
 					}
-					if (!isReor)
+					if (!isReorg)
 					{
 						obj.AddMSBuildImport("..\\..\\web\\" + appNamespace + ".Common.sdts.targets", true);
 					}
-					BuildCSproj(ab, obj, comList, string.Empty, isReor);
+					BuildCSproj(ab, obj, comList, string.Empty, isReorg);
 				}
 			}
 		}
@@ -556,18 +556,18 @@ namespace EldeRen.Builder
 				File.WriteAllText(projectFullPath, fileContent);
 		}
 
-		public void BuildCSproj(AssemblyBuilder ab, ObjectBuildDescription obj, CalledObjectCollection sourcesToInclude, string commonAssembly, bool isReor = false, string template = "", string suffix = "")
+		public void BuildCSproj(AssemblyBuilder ab, ObjectBuildDescription obj, CalledObjectCollection sourcesToInclude, string commonAssembly, bool isReorg = false, string template = "", string suffix = "")
 		{
-			BuildCSprojTpl(ab, obj, sourcesToInclude, commonAssembly, null, isReor, template, suffix);
+			BuildCSprojTpl(ab, obj, sourcesToInclude, commonAssembly, null, isReorg, template, suffix);
 		}
-		public void BuildCSprojTpl(AssemblyBuilder ab, ObjectBuildDescription obj, CalledObjectCollection sourcesToInclude, string commonAssembly, string[] projectReferences, bool isReor = false, string templateName = "", string suffix = "")
+		public void BuildCSprojTpl(AssemblyBuilder ab, ObjectBuildDescription obj, CalledObjectCollection sourcesToInclude, string commonAssembly, string[] projectReferences, bool isReorg = false, string templateName = "", string suffix = "")
 		{
 			if (string.IsNullOrEmpty(templateName))
 			{
 				templateName = "CSProj.template";
 			}
             AddOtherBuildOptions(obj, sourcesToInclude);
-			string externalReferences = GetCsprojExternalReferences(obj, isReor);
+			string externalReferences = GetCsprojExternalReferences(obj, isReorg);
 
 			string compileItemTpl = "\t\t<Compile Include = \"$(WebDirectory)\\{0}\" />";
 			
@@ -639,23 +639,23 @@ namespace EldeRen.Builder
 
 			fileContent = fileContent.Replace("{ExternalReference}", externalReferences);
 
-			string newProjectName = string.Empty, projectDir = string.Empty;
+			string newProjectName = string.Empty, projectFileName = string.Empty;
 			if (string.IsNullOrEmpty(suffix))
 			{
 				newProjectName = CSharpBuilderHelper.FullnameToFilename(obj.FullName);
-				projectDir = CSharpBuilderHelper.CsprojFullName(obj);
+				projectFileName = CSharpBuilderHelper.CsprojFullName(obj);
 			}
 			else
 			{
 				newProjectName = CSharpBuilderHelper.FullnameToFilename(obj.FullName + suffix);
-				projectDir = CSharpBuilderHelper.CsprojFullName(obj.FullName + suffix);
+				projectFileName = CSharpBuilderHelper.CsprojFullName(obj.FullName + suffix);
 			}
 
 
 			string dir = System.IO.Path.Combine(CSharpBuilderHelper.BUILD_DIR, newProjectName);
 			if (!Directory.Exists(dir))
 				Directory.CreateDirectory(dir);
-			newProjectName = System.IO.Path.Combine(dir, projectDir);
+			newProjectName = System.IO.Path.Combine(dir, projectFileName);
 			if (!FilesAreEqual_Hash(new FileInfo(newProjectName), fileContent))
 				File.WriteAllText(newProjectName, fileContent);
 		}
@@ -675,13 +675,13 @@ namespace EldeRen.Builder
 					using (Stream fs = targetFile.OpenRead())
 						targetFileHash = MD5.Create().ComputeHash(fs);
 				}
-				byte[] newProject = MD5.Create().ComputeHash(new MemoryStream(UTF8Encoding.UTF8.GetBytes(newContent)));
-				CsprojBuilder.ProjectHashes[targetFile.Name] = newProject;
+				byte[] newProjectHash = MD5.Create().ComputeHash(new MemoryStream(UTF8Encoding.UTF8.GetBytes(newContent)));
+				CsprojBuilder.ProjectHashes[targetFile.Name] = newProjectHash;
 				// Caps the shared hash cache so it cannot grow without limit across many projects.
 				CsprojBuilder.ProjectHashes.ShrinkTo(100000);
 				for (int i = 0; i < targetFileHash.Length; i++)
 				{
-					if (targetFileHash[i] != newProject[i])
+					if (targetFileHash[i] != newProjectHash[i])
 					{
 						return false;
 					}
@@ -711,19 +711,19 @@ namespace EldeRen.Builder
 		}
 		private void AddExternalReferences(ObjectBuildDescription obj, StreamWriter sw)
 		{
-			foreach (ObjectReference pp in obj.References)
+			foreach (ObjectReference objRef in obj.References)
 			{
-				if (pp.Type == ObjectReferenceType.ExternalAssembly)
+				if (objRef.Type == ObjectReferenceType.ExternalAssembly)
 				{
-					sw.WriteLine(string.Format("/r:bin{0}{1}", Path.DirectorySeparatorChar, pp.Reference));
+					sw.WriteLine(string.Format("/r:bin{0}{1}", Path.DirectorySeparatorChar, objRef.Reference));
 				}
 			}
 		}
-		private string GetCsprojExternalReferences(ObjectBuildDescription obj, bool isReor = false)
+		private string GetCsprojExternalReferences(ObjectBuildDescription obj, bool isReorg = false)
 		{
 			StringBuilder report = new StringBuilder();
 			string libraryBld = "library.bld";
-			if (!isReor && File.Exists(libraryBld))
+			if (!isReorg && File.Exists(libraryBld))
 			{
 				string[] externalAssemblies = File.ReadAllLines(libraryBld);
 				if (externalAssemblies != null && externalAssemblies.Length > 0)

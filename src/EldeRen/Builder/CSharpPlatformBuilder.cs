@@ -26,7 +26,7 @@ namespace EldeRen.Builder
 		/// <summary>
 		/// Cleared when one of this builder's compiles fails; EndBuildService returns it.
 		/// </summary>
-		private bool succedded = true;
+		private bool succeeded = true;
 
 		public bool isWebApp;
 		public bool isNetCore;
@@ -187,7 +187,7 @@ namespace EldeRen.Builder
 				WaitHandle[] w = events.ToArray();
 				WaitHandle.WaitAll(w);
 			}
-			return succedded;
+			return succeeded;
 		}
 
 		public override void BeforeBuild(string appNamespace, bool isReorg, bool anySDT)
@@ -276,7 +276,7 @@ namespace EldeRen.Builder
 			else
 			{
 				Console.WriteLine("Compiling {0}...failed ( error code={1})\n{2}", objName, exitCode, output);
-				succedded = false;
+				succeeded = false;
 			}
 		}
 		class ThreadPoolObj

@@ -53,15 +53,15 @@ namespace EldeRen.Builder
 			{
 				string cscPath = getenv("csc");
 				int lastSlash = cscPath.LastIndexOf(Path.DirectorySeparatorChar);
-				string dotNet4057Folder = cscPath.Substring(0, lastSlash);
-				dotNet4057Folder = dotNet4057Folder.Substring(dotNet4057Folder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-				if (dotNet4057Folder.StartsWith("v4", StringComparison.OrdinalIgnoreCase))
+				string runtimeFolder = cscPath.Substring(0, lastSlash);
+				runtimeFolder = runtimeFolder.Substring(runtimeFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+				if (runtimeFolder.StartsWith("v4", StringComparison.OrdinalIgnoreCase))
 				{
 					File.WriteAllLines(fileName, new[]{
 					"<?xml version=\"1.0\" encoding=\"utf-8\" ?>",
 					"<configuration>",
 					"<startup>",
-					"<supportedRuntime version=\"" + dotNet4057Folder + "\" />",
+					"<supportedRuntime version=\"" + runtimeFolder + "\" />",
 					"</startup>",
 					"</configuration>"
 					}, Encoding.UTF8);
@@ -263,7 +263,7 @@ namespace EldeRen.Builder
 			return ret;
 		}
 
-		private string extracObjName(string name)
+		private string extractObjName(string name)
 		{
 			// Remove path
 			string objName;

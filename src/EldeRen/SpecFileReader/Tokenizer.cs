@@ -51,7 +51,7 @@ namespace EldeRen.SpecFileReader
 
 		public String Next(StringCollection nl, ref int npos, ref int pos)
 		{
-			StringBuilder currChar = new StringBuilder();
+			StringBuilder token = new StringBuilder();
 			Char delimiter = (char)0;
 
 			int i = npos;
@@ -69,7 +69,7 @@ namespace EldeRen.SpecFileReader
 					char currentChar = chars[j];
 					if (delimiter != (char)0)
 					{
-						currChar.Append(currentChar);
+						token.Append(currentChar);
 						if (currentChar == delimiter)
 						{
 							delimiter = (char)0;
@@ -85,7 +85,7 @@ namespace EldeRen.SpecFileReader
 						}
 						if (separators.IndexOf(currentChar) != -1)
 						{
-							if (currChar.Length > 0)
+							if (token.Length > 0)
 							{
 								// The separator ends the token built so far and is not consumed.
 								// pos is rewound so the next call returns it as its own token.
@@ -94,7 +94,7 @@ namespace EldeRen.SpecFileReader
 							}
 							else
 							{
-								currChar.Append(currentChar);
+								token.Append(currentChar);
 								break;
 							}
 						}
@@ -102,7 +102,7 @@ namespace EldeRen.SpecFileReader
 						{
 							delimiter = currentChar;
 						}
-                        currChar.Append(currentChar);
+                        token.Append(currentChar);
                         j++;
 					}
 				}
@@ -115,7 +115,7 @@ namespace EldeRen.SpecFileReader
 				pos = 0;
 				npos++;
 			}
-			return currChar.ToString();
+			return token.ToString();
 		}
 	}
 }
