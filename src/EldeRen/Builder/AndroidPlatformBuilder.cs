@@ -49,9 +49,7 @@ namespace EldeRen.Builder
 
 		public override bool Make(ObjectBuildDescription target, CalledObjectCollection sourcesToInclude, string appNameSpace)
 		{
-			AndroidObjectBuildDescriptionBase jobd = (AndroidObjectBuildDescriptionBase)target;
-
-			return jobd.Make(sourcesToInclude);
+			return ((AndroidObjectBuildDescriptionBase)target).Make(sourcesToInclude);
 		}
 		public override ObjectBuildDescription GetNewObjectBuildDescription(ObjectReferenceType type, object arguments)
 		{
@@ -215,7 +213,7 @@ namespace EldeRen.Builder
 
 		protected Process exec(string file, string args, string wd)
 		{
-            Process ret = new Process
+            return new Process
             {
                 StartInfo =
                         {
@@ -228,8 +226,6 @@ namespace EldeRen.Builder
                             RedirectStandardError = true,
                         }
             };
-
-            return ret;
 		}
 	}
 

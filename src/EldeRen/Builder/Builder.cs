@@ -733,9 +733,7 @@ namespace EldeRen.Builder
 
 		public string getenv(string name, string def)
 		{
-			string val;
-			
-			val = getenv(name);
+			string val = getenv(name);
 			if (val == null)
 				return def;
 			else
@@ -854,7 +852,7 @@ namespace EldeRen.Builder
 			string s = (string)(this.objNames[typeAndId(objClass, id)]);
 			if (s != null && s.Length > 0)
 			{
-				return (string)(this.objNames[typeAndId(objClass, id)]);
+				return s;
 			}
 			else
 			{

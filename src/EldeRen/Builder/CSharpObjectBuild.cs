@@ -545,9 +545,7 @@ namespace EldeRen.Builder
 			{
 				dir = Path.Combine(dir, subDir);
 			}
-			string projectFullPath = null;
-
-			projectFullPath = Path.Combine(dir, projectNameWithExt);
+			string projectFullPath = Path.Combine(dir, projectNameWithExt);
 			if (!Directory.Exists(dir))
 				Directory.CreateDirectory(dir);
 			// The file is rewritten only when its content changes, so unchanged files keep their
@@ -585,9 +583,6 @@ namespace EldeRen.Builder
 			fileContent = fileContent.Replace("{Guid}", "{" + obj.ObjGuid + "}");
 			fileContent = fileContent.Replace("{CompileItems}", compileItems.ToString());
 			fileContent = fileContent.Replace("{AssemblyName}", obj.AssemblyShortName);
-			// Replace already substitutes every occurrence, so the second identical call finds
-			// nothing left to replace.
-			fileContent = fileContent.Replace("{Protobuffer}", "$(WebDirectory)" + Path.DirectorySeparatorChar + "proto" + Path.DirectorySeparatorChar + obj.AssemblyShortName + ".proto");
 			fileContent = fileContent.Replace("{Protobuffer}", "$(WebDirectory)" + Path.DirectorySeparatorChar + "proto" + Path.DirectorySeparatorChar + obj.AssemblyShortName + ".proto");
 			fileContent = fileContent.Replace("{ProtobufferShort}", obj.AssemblyShortName + ".proto");
 			fileContent = fileContent.Replace("{OfficeSupport}", sourcesToInclude.OfficeSupport.ToString().ToLower());

@@ -184,8 +184,7 @@ namespace EldeRen.Builder
 			}
 			else if (events.Count > 0)
 			{
-				WaitHandle[] w = events.ToArray();
-				WaitHandle.WaitAll(w);
+				WaitHandle.WaitAll(events.ToArray());
 			}
 			return succeeded;
 		}

@@ -66,11 +66,9 @@ namespace EldeRen.Builder
 							targets.Add(line, "dll");
 						}
 
-						CSharpObjectBuildDescription objDesc;
-
 						AssemblyBuilder assemblyBuilder = new AssemblyBuilder(new ListDictionary(), string.Format("bld{0}.info", generator), 0, false);
 
-						objDesc = new CSharpObjectBuildDescription();
+						CSharpObjectBuildDescription objDesc = new CSharpObjectBuildDescription();
 						objDesc.LoadPlatformInfo(assemblyBuilder.GetPlatformBuilder(), ObjectReferenceType.InnerRef);
 						objDesc.LoadCommon(target.name.ToLower());
 

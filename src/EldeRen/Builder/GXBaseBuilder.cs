@@ -143,13 +143,13 @@ namespace EldeRen.Builder
 
 			// Resource errors are rethrown (catchError false), so a failing resource escapes
 			// CompileAll and skips everything after it.
-			ret &= CompileCollection((ArrayList)GetResBuildList(), BUILD_TYPE.RESOURCE, false); ;
-			ret &= CompileCollection((ArrayList)GetBuildList(), BUILD_TYPE.ASSEMBLY, true);
-			ret &= CompileCollection((ArrayList)GetSortedBuildList(), BUILD_TYPE.ASSEMBLY, true);
+			ret &= CompileCollection(GetResBuildList(), BUILD_TYPE.RESOURCE, false);
+			ret &= CompileCollection(GetBuildList(), BUILD_TYPE.ASSEMBLY, true);
+			ret &= CompileCollection(GetSortedBuildList(), BUILD_TYPE.ASSEMBLY, true);
 			// 15 is the generator number. It selects the bld15.info file and, in the platform
 			// builder, the web-app behaviour.
 			ret &= BuildRspsAndCompileCollection(GetRuntimeBuildList(), false, 15);
-			ret &= CompileCollection((ArrayList)GetAfterBuildList(), BUILD_TYPE.ASSEMBLY, true);
+			ret &= CompileCollection(GetAfterBuildList(), BUILD_TYPE.ASSEMBLY, true);
 
 			if (trace > 0)
 				end = DateTime.Now;

@@ -3,7 +3,7 @@ using System.Collections;
 namespace EldeRen.Builder
 {
 	/// <summary>
-	/// List of target/source pairs. CompileAll casts these lists to ArrayList to iterate them.
+	/// List of target/source pairs.
 	/// </summary>
 	public class ItemCollection : ArrayList
 	{

@@ -158,7 +158,7 @@ namespace EldeRen.Builder
 				{
 					if (Directory.Exists(package + "\\jaxws"))
 					{
-						platformBuilder.CopyFolder(package + "\\jaxws", platformBuilder.destinationPath + package + "\\jaxws", (ObjectBuildDescription) this, "*.class", platformBuilder.destinationPath);
+						platformBuilder.CopyFolder(package + "\\jaxws", platformBuilder.destinationPath + package + "\\jaxws", this, "*.class", platformBuilder.destinationPath);
 					}
 					ok = copyFiles();
 				}
@@ -225,8 +225,7 @@ namespace EldeRen.Builder
 						string pack = name.Substring(0, pos + 1);
 						// Drops the first character of the simple name, e.g. "p\xobj" gives
 						// "p\obj".
-						string nme = name.Substring(pos + 2);
-						sRef = pack + nme;
+						sRef = pack + name.Substring(pos + 2);
 					}
 					else
 						sRef = name.Substring(1);
@@ -312,11 +311,9 @@ namespace EldeRen.Builder
 			if (objType != "web" && objType != "trn" && mainType != "HTTP")
 			{
 				string letter = classLetter(objType, true, isWebGenerator);
-				string pck = package;
-
 				// The stub replaces the first character of the name with the letter for its object
 				// type.
-				return pck + letter + name.Substring(1) + ".java";
+				return package + letter + name.Substring(1) + ".java";
 			}
 			else
 				return "";

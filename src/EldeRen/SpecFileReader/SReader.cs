@@ -54,17 +54,14 @@ namespace EldeRen.SpecFileReader
 			ArrayList rules = new ArrayList();
 			Tokenizer tk = new Tokenizer();
 
-			ArrayList nltk = new ArrayList();
-			StringCollection currentNode = new StringCollection();
-
-			nltk = tk.Split(spcList);
+			ArrayList nltk = tk.Split(spcList);
 
 			// The parse helpers advance i (the line index) past every line a multi-line list or
 			// function uses. The loop's own i++ then starts at the next unused line.
 			for (int i = 0; i < nltk.Count; i++)
 			{
 				int j = 0;
-				currentNode = (StringCollection)nltk[i];
+				StringCollection currentNode = (StringCollection)nltk[i];
 				if (currentNode.Count > 0)
 				{
 					rules.Add(parseItem(nltk, ref i, ref j));
