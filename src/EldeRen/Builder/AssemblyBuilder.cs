@@ -209,7 +209,7 @@ namespace EldeRen.Builder
 
 		public Boolean isWebGenerator()
 		{
-			return generatorNo == 12 || generatorNo == 15 || generatorNo == 41;
+			return generatorNo == (int)Generators.JAVA || generatorNo == (int)Generators.CSHARP || generatorNo == (int)Generators.NETCORE;
 		}
 
 		public Boolean isWinGenerator()

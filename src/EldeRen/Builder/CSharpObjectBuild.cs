@@ -673,7 +673,7 @@ namespace EldeRen.Builder
 				byte[] newProjectHash = MD5.Create().ComputeHash(new MemoryStream(UTF8Encoding.UTF8.GetBytes(newContent)));
 				CsprojBuilder.ProjectHashes[targetFile.Name] = newProjectHash;
 				// Caps the shared hash cache so it cannot grow without limit across many projects.
-				CsprojBuilder.ProjectHashes.ShrinkTo(100000);
+				CsprojBuilder.ProjectHashes.ShrinkTo(CsprojBuilder.DEFAULT_MAX_PROJECT_HASHES);
 				for (int i = 0; i < targetFileHash.Length; i++)
 				{
 					if (targetFileHash[i] != newProjectHash[i])

@@ -50,8 +50,8 @@ namespace EldeRen.Builder
 
 			// Generators 15 and 41 are web apps unless this is a reorganization. Only 41 is .NET
 			// Core.
-			this.isWebApp = (generatorNo == 15 || generatorNo == 41) && !isReorg;
-			this.isNetCore = generatorNo == 41;
+			this.isWebApp = (generatorNo == (int)Generators.CSHARP || generatorNo == (int)Generators.NETCORE) && !isReorg;
+			this.isNetCore = generatorNo == (int)Generators.NETCORE;
 			this.objCalledInfo = new Hashtable();
 			this.assemblyBuildType = assemblyBuildType;
 			this.infoFileName = infoFileName;

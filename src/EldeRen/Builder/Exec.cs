@@ -28,12 +28,12 @@ namespace EldeRen.Builder
 			// A working directory named "web" selects generator 12, which the platform builder
 			// treats as a web application; any other directory selects 11.
 			short generator	= (short)(Directory.GetCurrentDirectory().ToLower().EndsWith(Path.DirectorySeparatorChar + "web") ? 12 : 11);
-			short trace = 3;
+			short trace = (short)Trace.All;
 			string env_trace = Environment.GetEnvironmentVariable("trace");
 			// A non-numeric value throws here, before any build starts.
 			if (env_trace != null)
 				trace = short.Parse(env_trace);
-			short consoleTrace = 1;
+			short consoleTrace = (short)TraceConsole.On;
 			string env_consoleTrace = Environment.GetEnvironmentVariable("consoleTrace");
 			if (env_consoleTrace != null)
 				consoleTrace = short.Parse(env_consoleTrace);

@@ -146,9 +146,9 @@ namespace EldeRen.Builder
 			ret &= CompileCollection(GetResBuildList(), BUILD_TYPE.RESOURCE, false);
 			ret &= CompileCollection(GetBuildList(), BUILD_TYPE.ASSEMBLY, true);
 			ret &= CompileCollection(GetSortedBuildList(), BUILD_TYPE.ASSEMBLY, true);
-			// 15 is the generator number. It selects the bld15.info file and, in the platform
-			// builder, the web-app behaviour.
-			ret &= BuildRspsAndCompileCollection(GetRuntimeBuildList(), false, 15);
+			// The generator number selects the bld15.info file and, in the platform builder, the
+			// web-app behaviour.
+			ret &= BuildRspsAndCompileCollection(GetRuntimeBuildList(), false, (int)Generators.CSHARP);
 			ret &= CompileCollection(GetAfterBuildList(), BUILD_TYPE.ASSEMBLY, true);
 
 			if (trace > 0)

@@ -51,7 +51,7 @@ namespace EldeRen.Builder {
 			this.generatorNo = generatorNo;
 			this.modelNo = modelNo;
 			// A reorganization build is never treated as a web app, even under generator 12.
-			this.isWebApp = (generatorNo == 12) && !isReorg;
+			this.isWebApp = (generatorNo == (int)Generators.JAVA) && !isReorg;
 			this.destinationPath = destinationPath;
 			this.staticPath = staticPath;
 			this.helpPath = helpPath;

@@ -1,7 +1,7 @@
 namespace EldeRen.Builder
 {
 	/// <summary>
-	/// Monitor message levels; Exec.Main writes the same default as the number 3.
+	/// Monitor message levels; All is the default trace level of Exec.Main and ExecAndroid.Main.
 	/// </summary>
 	public enum Trace
 	{

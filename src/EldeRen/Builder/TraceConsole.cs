@@ -1,7 +1,7 @@
 namespace EldeRen.Builder
 {
 	/// <summary>
-	/// Console trace switch; Exec.Main writes the same default as the number 1.
+	/// Console trace switch; On is the default of Exec.Main and ExecAndroid.Main.
 	/// </summary>
 	public enum TraceConsole
 	{
